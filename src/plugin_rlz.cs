@@ -1,3 +1,4 @@
+using proxy_ProdJales = nfse_rlz;
 using System;
 using System.Linq;
 using System.Text;
