@@ -60,7 +60,7 @@ namespace plugins
             string pddd;
 
             tel = buf.Trim();
-            tel = tel.Replace("(", "").Replace(")", "").Replace("-", "").Replace(".", "");
+            tel = tel.Replace("(", "").Replace(")", "").Replace("-", "").Replace(".", "").Replace(" ", "");
             pddd = tel.Substring(tel.Length - 10, 2);
             tel = tel.Substring(tel.Length - 8, 8);
             ddd = pddd;
@@ -69,7 +69,7 @@ namespace plugins
 
         public static string EditaCnpj(string buf)
         {
-            buf = buf.Replace("/", "").Replace(".", "");
+            buf = buf.Replace("/", "").Replace(".", "").Replace("-", "");
 
             string zerosCnpj = "00000000000000";
             if (buf.Length < 14)
@@ -306,7 +306,7 @@ namespace plugins
             nfsecomum.Log.WriteLine("plugin_rlz BeltaroConsultarNfseRps " + VERSAO);
 
             string nomeArqLoteRetorno = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." +
-                envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." +
+                Int64.Parse(envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero) + "." +
                 envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
 
             StreamReader f = new StreamReader("lotes\\" + nomeArqLoteRetorno);
@@ -318,6 +318,12 @@ namespace plugins
             string loteRetorno = f.ReadLine();
             string nota = f.ReadLine();
             f.Close();
+
+            if (numeroRps == "E98")
+            {
+                resposta = "<ConsultarNfseRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>E98</Codigo><Mensagem>" + serieRps + "</Mensagem></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseRpsResposta>";
+                return;
+            }
 
             resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><CompNfse><Nfse><InfNfse><Numero>"
                 + loteRetorno + "</Numero><CodigoVerificacao>" + nota + "</CodigoVerificacao><DataEmissao>" + dataEmissaoRetorno 
@@ -558,7 +564,7 @@ namespace plugins
                     }
 
                     dest.tomador.nome = tomador.RazaoSocial;
-                    if (tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj)
+                    if (tomador.IdentificacaoTomador != null && tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj)
                     {
                         dest.tomador.nomefantasia = tomador.RazaoSocial;
                     }
@@ -573,7 +579,7 @@ namespace plugins
                             dest.tomador.cpfcnpj = tomador.IdentificacaoTomador.CpfCnpj.Item;
 
                         dest.tomador.inscricao = "";
-                        if (orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio ==
+                        if (tomador.Endereco != null && orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio ==
                             envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
                         {
                             dest.tomador.inscricao = tomador.IdentificacaoTomador.InscricaoMunicipal;
@@ -762,7 +768,7 @@ namespace plugins
 
                 dest.tomador.nome = tomador.RazaoSocial;
 
-                if (tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj)
+                if (tomador.IdentificacaoTomador != null && tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj)
                 {
                     dest.tomador.nomefantasia = tomador.RazaoSocial;
                 }
@@ -777,7 +783,7 @@ namespace plugins
                         dest.tomador.cpfcnpj = tomador.IdentificacaoTomador.CpfCnpj.Item;
 
                     dest.tomador.inscricao = "";
-                    if (orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio ==
+                    if (tomador.Endereco != null && orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio ==
                         envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
                     {
                         dest.tomador.inscricao = tomador.IdentificacaoTomador.InscricaoMunicipal;

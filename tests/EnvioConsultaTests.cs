@@ -97,6 +97,9 @@ namespace tests
             string resposta = Envia(envio);
 
             Assert.Contains("<Codigo>E98</Codigo><Mensagem>Chave de acesso do prestador não informada</Mensagem>", resposta);
+            // A consulta pelo RPS recusado responde o erro, não uma NFS-e
+            plugin.BeltaroConsultarNfseRps(ConsultaRps("101"), f.url, null, ref resposta);
+            Assert.Equal("<ConsultarNfseRpsResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>E98</Codigo><Mensagem>Chave de acesso do prestador não informada</Mensagem></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseRpsResposta>", resposta);
         }
 
         [Fact]
@@ -122,20 +125,27 @@ namespace tests
             AssertNota(numero, resposta);
         }
 
-        [Fact]
-        public void ConsultarNfsePeloRps()
+        private static nfsetipos.BeltaroConsultarNfseRpsEnvio ConsultaRps(string numeroRps)
         {
-            string numero = EnviaNumero();
-            nfsetipos.BeltaroConsultarNfseRpsEnvio envio = new nfsetipos.BeltaroConsultarNfseRpsEnvio
+            return new nfsetipos.BeltaroConsultarNfseRpsEnvio
             {
                 ConsultarNfseRpsEnvio = new nfsetipos.ConsultarNfseRpsEnvio
                 {
                     Prestador = Prestador(),
-                    IdentificacaoRps = new nfsetipos.tcIdentificacaoRps { Numero = "101", Serie = "A", Tipo = 1 }
+                    IdentificacaoRps = new nfsetipos.tcIdentificacaoRps { Numero = numeroRps, Serie = "A", Tipo = 1 }
                 }
             };
+        }
+
+        [Fact]
+        public void ConsultarNfsePeloRps()
+        {
+            string numero = EnviaNumero();
             string resposta = "";
-            plugin.BeltaroConsultarNfseRps(envio, f.url, null, ref resposta);
+            plugin.BeltaroConsultarNfseRps(ConsultaRps("101"), f.url, null, ref resposta);
+            AssertNota(numero, resposta);
+            // Número do RPS com zeros à esquerda: o mesmo arquivo
+            plugin.BeltaroConsultarNfseRps(ConsultaRps("00101"), f.url, null, ref resposta);
             AssertNota(numero, resposta);
         }
 
@@ -172,6 +182,11 @@ namespace tests
             nfsetipos.BeltaroEnviarLoteRpsEnvio envio = LeEnvio();
             envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco.CodigoMunicipio = 3550308;
             Assert.Equal("", NotaDoServidor(EnviaNumero(envio)).tomador.inscricao);
+            // Tomador sem endereço, ou sem identificação: a nota vai assim mesmo
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco = null;
+            Assert.Equal("", NotaDoServidor(EnviaNumero(envio)).tomador.inscricao);
+            envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador = null;
+            Assert.Equal("", NotaDoServidor(EnviaNumero(envio)).tomador.nomefantasia);
         }
     }
 }
