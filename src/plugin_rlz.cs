@@ -1,4 +1,3 @@
-using proxy_ProdJales = nfse_rlz;
 using System;
 using System.Linq;
 using System.Text;
@@ -607,9 +606,9 @@ namespace plugins
             return dest;
         }
 
-        private proxy_ProdJales.paramsGravaNota ConverteEnviarLoteRpsEnvioPro(nfsetipos.EnviarLoteRpsEnvio orig, nfsetipos.BeltaroEnviarLoteRpsEnvio envio)
+        private nfse_rlz.paramsGravaNota ConverteEnviarLoteRpsEnvioPro(nfsetipos.EnviarLoteRpsEnvio orig, nfsetipos.BeltaroEnviarLoteRpsEnvio envio)
         {
-            proxy_ProdJales.paramsGravaNota dest = new proxy_ProdJales.paramsGravaNota();
+            nfse_rlz.paramsGravaNota dest = new nfse_rlz.paramsGravaNota();
 
             for (int i = 0; i < orig.LoteRps.QuantidadeRps; i++)
             {
@@ -693,7 +692,7 @@ namespace plugins
                             qtdServicos = qtdServicos + 1;
                     }
                 }
-                dest.servicos = new proxy_ProdJales.Servico[qtdServicos];
+                dest.servicos = new nfse_rlz.Servico[qtdServicos];
                 qtdServicos = 0;
 
                 if (envio.ComplementoRps != null)
@@ -705,7 +704,7 @@ namespace plugins
                             && envio.ComplementoServicos[j].IdentificacaoRps.Serie.Equals(infDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie)
                             && envio.ComplementoServicos[j].IdentificacaoRps.Tipo.Equals(infDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo))
                         {
-                            dest.servicos[qtdServicos] = new proxy_ProdJales.Servico();
+                            dest.servicos[qtdServicos] = new nfse_rlz.Servico();
 
                             Double aliquota = Convert.ToDouble(envio.ComplementoServicos[j].Servico.Valores.Aliquota.ToString("N2"));
                             dest.servicos[qtdServicos].aliquota = aliquota;
@@ -749,7 +748,7 @@ namespace plugins
                     }
                 }
 
-                dest.tomador = new proxy_ProdJales.Contribuinte();
+                dest.tomador = new nfse_rlz.Contribuinte();
 
                 if (tomador.Endereco != null)
                 {
