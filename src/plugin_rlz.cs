@@ -145,7 +145,6 @@ namespace plugins
                 {
                     nfsecomum.Log.WriteLine("Nota efetivada");
 
-                    XmlNodeList notaList1 = doc.GetElementsByTagName("numero", "*");
                     if (!System.IO.Directory.Exists("lotes"))
                         System.IO.Directory.CreateDirectory("lotes");
 
@@ -158,7 +157,7 @@ namespace plugins
                     f1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                     f1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss"));
                     f1.WriteLine(agora.ToString("yyyy-MM-ddTHH:mm:ss"));
-                    f1.WriteLine(notaList1[0].InnerText);
+                    f1.WriteLine(notaList[0].InnerText);
                     f1.WriteLine(notaList[0].InnerText);
                     f1.Close();
 
@@ -170,11 +169,11 @@ namespace plugins
                     f1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                     f1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss"));
                     f1.WriteLine(agora.ToString("yyyy-MM-ddTHH:mm:ss"));
-                    f1.WriteLine(notaList1[0].InnerText);
+                    f1.WriteLine(notaList[0].InnerText);
                     f1.WriteLine(notaList[0].InnerText);
                     f1.Close();
 
-                    nomeArqLoteRetorno = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + notaList1[0].InnerText;
+                    nomeArqLoteRetorno = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + notaList[0].InnerText;
 
                     f1 = new StreamWriter("lotes\\" + nomeArqLoteRetorno);
                     f1.WriteLine(Int64.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero));
@@ -182,11 +181,11 @@ namespace plugins
                     f1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo);
                     f1.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss"));
                     f1.WriteLine(agora.ToString("yyyy-MM-ddTHH:mm:ss"));
-                    f1.WriteLine(notaList1[0].InnerText);
+                    f1.WriteLine(notaList[0].InnerText);
                     f1.WriteLine(notaList[0].InnerText);
                     f1.Close();
 
-                    resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>" + notaList1[0].InnerText +
+                    resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>" + notaList[0].InnerText +
                         "</NumeroLote><DataRecebimento>" + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") +
                         "</DataRecebimento><Protocolo>" + notaList[0].InnerText + "</Protocolo></EnviarLoteRpsResposta>";
                 }
