@@ -512,15 +512,15 @@ namespace plugins
                             dest.servicos[qtdServicos].atividade = envio.ComplementoServicos[j].Servico.Discriminacao;
                             dest.servicos[qtdServicos].codigoservico = envio.ComplementoServicos[j].Servico.ItemListaServico;
                             dest.servicos[qtdServicos].quantidade = Convert.ToDouble(envio.ComplementoServicos[j].Quantidade.ToString("N2"));
-                            Double valorServices = Convert.ToDouble(envio.ComplementoServicos[j].Servico.Valores.ValorServicos.ToString("N2"));
-                            dest.servicos[qtdServicos].valor = valorServices;
-                            dest.servicos[qtdServicos].total = valorServices - valorDeducoes;
+                            Double valorServicos = Convert.ToDouble(envio.ComplementoServicos[j].Servico.Valores.ValorServicos.ToString("N2"));
+                            dest.servicos[qtdServicos].valor = valorServicos;
+                            dest.servicos[qtdServicos].total = valorServicos - valorDeducoes;
 
                             if (envio.ComplementoServicos[j].Servico.Valores.DescontoIncondicionadoSpecified &&
                                 envio.ComplementoServicos[j].Servico.Valores.DescontoIncondicionado > 0)
                             {
                                 dest.servicos[qtdServicos].quantidade = 1;
-                                dest.servicos[qtdServicos].total = valorServices;
+                                dest.servicos[qtdServicos].total = valorServicos;
                                 dest.servicos[qtdServicos].valor = dest.servicos[qtdServicos].total;
                             }
 
@@ -724,15 +724,15 @@ namespace plugins
                             dest.servicos[qtdServicos].atividade = envio.ComplementoServicos[j].Servico.Discriminacao;
                             dest.servicos[qtdServicos].codigoservico = envio.ComplementoServicos[j].Servico.ItemListaServico;
                             dest.servicos[qtdServicos].quantidade = Convert.ToDouble(envio.ComplementoServicos[j].Quantidade.ToString("N2"));
-                            Double valorServices = Convert.ToDouble(envio.ComplementoServicos[j].Servico.Valores.ValorServicos.ToString("N2"));
-                            dest.servicos[qtdServicos].valor = valorServices;
-                            dest.servicos[qtdServicos].total = valorServices - valorDeducoes;
+                            Double valorServicos = Convert.ToDouble(envio.ComplementoServicos[j].Servico.Valores.ValorServicos.ToString("N2"));
+                            dest.servicos[qtdServicos].valor = valorServicos;
+                            dest.servicos[qtdServicos].total = valorServicos - valorDeducoes;
 
                             if (envio.ComplementoServicos[j].Servico.Valores.DescontoIncondicionadoSpecified &&
                                 envio.ComplementoServicos[j].Servico.Valores.DescontoIncondicionado > 0)
                             {
                                 dest.servicos[qtdServicos].quantidade = 1;
-                                dest.servicos[qtdServicos].total = valorServices;
+                                dest.servicos[qtdServicos].total = valorServicos;
                                 dest.servicos[qtdServicos].valor = dest.servicos[qtdServicos].total;
                             }
 
