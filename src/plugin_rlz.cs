@@ -198,14 +198,14 @@ namespace plugins
                     if (!System.IO.Directory.Exists("lotes"))
                         System.IO.Directory.CreateDirectory("lotes");
                     StreamWriter f1 = new StreamWriter("lotes\\" + nomeArqLoteRetorno);
-                    XmlNodeList notaList2 = doc.GetElementsByTagName("Nota", "*");
+                    XmlNodeList notas = doc.GetElementsByTagName("Nota", "*");
                     int a1 = 0, a2 = 0;
                     String dados = "";
 
                     f1.WriteLine("E98");
-                    if (notaList2 != null && notaList2.Count > 0)
+                    if (notas != null && notas.Count > 0)
                     {
-                        String propriedade = notaList2[0].InnerXml;
+                        String propriedade = notas[0].InnerXml;
                         a1 = propriedade.IndexOf("<mensagem>");
                         a2 = propriedade.IndexOf("</mensagem>");
                         dados = propriedade.Substring(a1 + 10, a2 - (a1 + 10));
